@@ -1,5 +1,5 @@
 using System.ComponentModel; 
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoFoundation
 {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AlgoFoundation;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.Fpga;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.Fpga;
 using ViperExceptions;
 
 namespace AlgoPhy
@@ -16,7 +16,7 @@ namespace AlgoPhy
     /// </summary>
     public class FpgaDesign : MarshalByRefObject, IDutFpga, IDutDeviceInSocketTests
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private List<IPinResource> _interposerPinResources;
 

@@ -61,7 +61,9 @@ namespace AlgoPhy
         V25 = 0x01,
         V18 = 0x02,
         V15 = 0x03,
-        V12 = 0x04
+        V12 = 0x04,
+        Range1_5 = V15,
+        Range1_8 = V18
     };
 
     public enum UART_DATA_FORMAT

@@ -2,7 +2,8 @@ namespace AlgoPhy
 {
     public enum MBControlE
     {
-        Reset = 0
+        Reset = 0,
+        skipPowerRelay
     }
 
     /// <summary>

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using AlgoFoundation;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.Fpga;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.Fpga;
 
 namespace AlgoPhy
 {
@@ -16,7 +16,7 @@ namespace AlgoPhy
     public class VhdlI2CApi : IAlgoFpgaApi
     {
         // ReSharper disable InconsistentNaming
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         // ReSharper restore InconsistentNaming
         private readonly IDut _dut;

@@ -4,9 +4,9 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.Fpga;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.Fpga;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -17,7 +17,7 @@ namespace AlgoPhy
     {
         #region members
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger ();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger ();
         //Memory Mapped Hardware to Logic HDL Registers
         protected readonly IRegister _MBCCtrlReg0;
         protected readonly IRegister _BRAMAddr1;
@@ -583,7 +583,7 @@ namespace AlgoPhy
         /// <summary>
         /// Read from Uart
         /// </summary>
-        public int UART_Read(byte[] data, int length, long timeoutMs, bool delay)
+        public int UART_Read(byte[] data, int length, long timeoutMs, bool delay = true)
         {
             const int RawAssert_DataReady_Flag = 0x01;
             int idx = 0;

@@ -2,9 +2,7 @@ using System;
 
 using ViperExceptions;
 
-using DataIO.LumenX.Utilities;
 using AlgoFoundation;
-using DataIO.Viper.Mb3;
 
 using Mono.Unix;
 using Mono.Unix.Native;
@@ -12,8 +10,7 @@ using Mono.Unix.Native;
 using System.Threading;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using DataIO.Viper.DriverInterface.Driver;
-using ViperBridge;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoPhy
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.DataInterface;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.DataInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoFoundation;
 
@@ -16,7 +16,7 @@ namespace AlgoStmSTA80xx
     [Serializable]
     public class AlgoSTA80xxIdCheck: IRun
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         #region IRun Members
 
         private readonly VhdlMB3_V03Api _api;

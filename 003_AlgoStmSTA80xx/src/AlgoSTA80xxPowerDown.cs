@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.DataInterface;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.DataInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoStmSTA80xx
 {

@@ -2,9 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.DataInterface;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.DataInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoStmSTA80xx
 {
@@ -16,7 +16,7 @@ namespace AlgoStmSTA80xx
     public class AlgoSTA80xxPowerUp : IRun
     {
         #region IRun Members
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         private readonly VhdlMB3_V03Api _api;
         private bool _enabled=true;
 

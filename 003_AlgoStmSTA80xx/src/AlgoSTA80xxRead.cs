@@ -2,9 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.DataInterface;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Logger;
+using AlbeRo.Viper.DriverInterface.DataInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
 
 namespace AlgoStmSTA80xx
 {
@@ -15,7 +15,7 @@ namespace AlgoStmSTA80xx
     [Serializable]
     public class AlgoSTA80xxRead : IProduceDataV3
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         #region IProduceData Members
 
         private IAlgoFpgaApi _api;

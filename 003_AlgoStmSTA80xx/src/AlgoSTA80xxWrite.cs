@@ -3,10 +3,10 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using AlgoFoundation;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.DataInterface;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.DataInterface;
+using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
-using DataIO.Logger;
+using AlbeRo.Logger;
 
 
 namespace AlgoStmSTA80xx
@@ -19,7 +19,7 @@ namespace AlgoStmSTA80xx
     public class AlgoSTA80xxWrite : IConsumeDataV3
     {
         private readonly Stopwatch _timer;
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         #region IConsumeData Members
         private AlgoSTA80xxParameters _params;
         private IAlgoFpgaApi _api;

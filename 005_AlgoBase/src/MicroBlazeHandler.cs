@@ -30,7 +30,7 @@ namespace AlgoBase
             if (matchFlag) Logger.Info("Microblaze-App Signature found: {0}", Encoding.Default.GetString(signature));
 
             // Hold MB reset and load MB code
-            api.MBControl(MBControlE.MBReset, true);
+            api.MBControl(MBControlE.Reset, true);
             // The first four bytes, read little-endian, choose the load path.
             uint Start_Addr = BitConverter.ToUInt32(byteCode, 0);
             if (Start_Addr == (uint)0xB0000000)
@@ -50,7 +50,7 @@ namespace AlgoBase
             }
             // The reset is released only after a complete write. If a write throws, the processor
             // stays held in reset.
-            api.MBControl(MBControlE.MBReset, false);
+            api.MBControl(MBControlE.Reset, false);
             // This short pause gives the processor time to start before the handshake polls it.
             System.Threading.Thread.Sleep(10);
 

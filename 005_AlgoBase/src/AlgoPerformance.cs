@@ -1,0 +1,11 @@
+using AlbeRo.Viper.DriverInterface.Driver;
+
+namespace AlgoBase
+{
+    /// <summary>
+    /// Algo performance parameters
+    /// </summary>
+    public class AlgoPerformance : IDriverPerformance
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlgoBase
+{
+    /// <summary>
+    /// Use case mechanism of the algo
+    /// </summary>
+    public class AlgoUseCaseMechanisms
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlgoBase
+{
+    /// <summary>
+    /// Use case attribute of the algo
+    /// </summary>
+    public class AlgoUseCaseTemplates
+    {
+    }
+}
