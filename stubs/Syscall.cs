@@ -1,6 +1,9 @@
 // Stand-in for Mono.Posix's Mono.Unix.Native.Syscall: open, read and mmap of the board's DRAM
-// driver node /dev/daio_mmap_MBRam<dut id>, which this machine lacks.
+// driver node /dev/daio_mmap_MBRam<dut id>, which this machine lacks. Each stand-in board attaches
+// its DRAM under its node's path; any other path fails as a missing file does (-1).
 using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace Mono.Unix.Native
 {
@@ -26,19 +29,42 @@ namespace Mono.Unix.Native
 
     public static class Syscall
     {
-        public static int open(string pathname, OpenFlags flags)
+        private static readonly Dictionary<string, byte[]> Nodes = new Dictionary<string, byte[]>();
+        private static readonly List<byte[]> Descriptors = new List<byte[]>();
+
+        /// <summary>Makes a board's DRAM reachable under its driver node's path.</summary>
+        internal static void Attach(string pathname, byte[] pinnedDram)
         {
-            return -1;
+            lock (Nodes) Nodes[pathname] = pinnedDram;
         }
 
+        public static int open(string pathname, OpenFlags flags)
+        {
+            lock (Nodes)
+            {
+                if (!Nodes.TryGetValue(pathname, out byte[] dram)) return -1;
+                Descriptors.Add(dram);
+                return Descriptors.Count - 1;
+            }
+        }
+
+        /// <summary>The driver answers a zero-length read into no buffer with its DRAM size.</summary>
         public static long read(int fd, IntPtr buf, ulong count)
         {
-            return -1;
+            lock (Nodes)
+            {
+                if (fd < 0 || fd >= Descriptors.Count || buf != IntPtr.Zero || count != 0) return -1;
+                return Descriptors[fd].Length;
+            }
         }
 
         public static IntPtr mmap(IntPtr start, ulong length, MmapProts prot, MmapFlags flags, int fd, long offset)
         {
-            return new IntPtr(-1);
+            lock (Nodes)
+            {
+                if (fd < 0 || fd >= Descriptors.Count || (long)length + offset > Descriptors[fd].Length) return new IntPtr(-1);
+                return Marshal.UnsafeAddrOfPinnedArrayElement(Descriptors[fd], (int)offset);
+            }
         }
     }
 }

@@ -237,9 +237,8 @@ namespace AlgoPhy
         }
 
         /// <summary>
-        /// Reads whole words and rounds numBytes up to a multiple of 4. Each word is read at an
-        /// address one higher than the last, unlike the byte-address step of 4 used in the
-        /// self-test.
+        /// Reads whole words and rounds numBytes up to a multiple of 4. Each word is read at a
+        /// byte address 4 higher than the last, as in the self-test.
         /// </summary>
         public byte[] MBReadMemory(uint startAddress, uint numBytes)
         {
@@ -248,7 +247,8 @@ namespace AlgoPhy
             int offset = 0;      // byte offset
             while (bufferUintLen-- > 0)
             {
-                uint val = MBReadMemory(startAddress++, false);
+                uint val = MBReadMemory(startAddress, false);
+                startAddress += 4;
                 // BitConverter uses host byte order, which matches the byte order used by the
                 // buffer writer.
                 BitConverter.GetBytes(val).CopyTo(buffer, offset);

@@ -682,8 +682,8 @@ namespace AlgoPhy
                 case Pin_Function.MANUAL: ret = PinRouteOutFunction.PINROUTE_OUT_MANUAL; break;
                 case Pin_Function.SWDIO: ret = PinRouteOutFunction.PINROUTE_OUT_SWDIO; break;
                 case Pin_Function.SWDCLK: ret = PinRouteOutFunction.PINROUTE_OUT_SWDCLK; break;
-                case Pin_Function.UartRxd: ret = PinRouteOutFunction.PINROUTE_OUT_UART_TXD; break;
-                case Pin_Function.UartTxd: ret = PinRouteOutFunction.PINROUTE_OUT_MANUAL; break;
+                case Pin_Function.UartRxd: ret = PinRouteOutFunction.PINROUTE_OUT_MANUAL; break;
+                case Pin_Function.UartTxd: ret = PinRouteOutFunction.PINROUTE_OUT_UART_TXD; break;
                 case Pin_Function.I2C_SCL: ret = PinRouteOutFunction.PINROUTE_OUT_I2C_SCL; break;
                 case Pin_Function.I2C_SDA: ret = PinRouteOutFunction.PINROUTE_OUT_I2C_SDA; break;
                 case Pin_Function.SPI_CS: ret = PinRouteOutFunction.PINROUTE_OUT_SPI_CS; break;
@@ -745,9 +745,9 @@ namespace AlgoPhy
             if (pinFunction == Pin_Function.SWDIO)
             {
                 tempVal = _MB_PIN_ROUTE_OUT_REGC.Read();
-                // This mask clears bits 0..12 of register C, which includes the EX17/EX18 function
-                // fields, before the SWDIO pin number is stored at bit 8.
-                tempVal &= ~(0x1FFFu); //erase current pinNum
+                // Only the SWDIO pin number field, bits 8..12 of register C, is cleared before the
+                // pin number is stored there.
+                tempVal &= ~(0x1Fu << 8); //erase current pinNum
                 tempVal |= (uint)(num << 8);
                 _MB_PIN_ROUTE_OUT_REGC.Write(tempVal);
 
@@ -755,9 +755,9 @@ namespace AlgoPhy
             if (pinFunction == Pin_Function.UartTxd)
             {
                 tempVal = _MB_PIN_ROUTE_OUT_REGC.Read();
-                // This mask clears bits 0..17 of register C, which includes the SWDIO pin number,
-                // before the TXD pin number is stored at bit 13.
-                tempVal &= ~(0x3FFFFu); //erase current pinNum
+                // Only the TXD pin number field, bits 13..17 of register C, is cleared before the
+                // pin number is stored there.
+                tempVal &= ~(0x1Fu << 13); //erase current pinNum
                 tempVal |= (uint)(num << 13);
                 _MB_PIN_ROUTE_OUT_REGC.Write(tempVal);
             }
