@@ -1,6 +1,7 @@
 // Stand-in for one socket's FPGA board: the MicroBlaze design's registers, its BRAM, DRAM and
-// UART, the socket's pins and supplies, and the chip in the socket. It serves the host SDK's
-// IHardware, IHardwareControl, IDut and IDutData for that socket.
+// UART, the socket's pins and supplies, and the chip in the socket (Chip.cs); the MicroBlaze
+// firmware is in Firmware.cs. It serves the host SDK's IHardware, IHardwareControl, IDut and
+// IDutData for that socket.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,7 @@ using AlbeRo.Viper.Fpga;
 
 namespace Stubs
 {
-    public class Board : IHardware, IHardwareControl, IDut, IDutData
+    public partial class Board : IHardware, IHardwareControl, IDut, IDutData
     {
         public const int BramSize = 16 * 1024;
         public const int DramSize = 1024 * 1024;
@@ -23,10 +24,10 @@ namespace Stubs
         private readonly Queue<byte> _dmaToHost = new Queue<byte>();
         private uint _divisorLow, _divisorHigh;
 
-        public Board(int id = 0, string[] openPins = null)
+        public Board(int id = 0, uint chipId = 0x00008090, int flashSize = 0x100000)
         {
             Id = id;
-            OpenPins = openPins ?? new string[0];
+            Chip = new Chip(chipId, flashSize);
             PinResources = Enumerable.Range(1, 18).Select(n => (IPinResource)new Pin("EX" + n)).ToList();
             Dram = GC.AllocateArray<byte>(DramSize, pinned: true);
             Mono.Unix.Native.Syscall.Attach($"/dev/daio_mmap_MBRam{id}", Dram);
@@ -35,9 +36,10 @@ namespace Stubs
         public int Id { get; }
 
         /// <summary>Pins that have no contact to the chip: they fail the continuity check.</summary>
-        public string[] OpenPins { get; set; }
+        public string[] OpenPins { get; set; } = new string[0];
 
-        public bool SocketEmpty { get; set; }
+        /// <summary>The chip in the socket; null for an empty socket.</summary>
+        public Chip Chip { get; set; }
 
         public byte[] Dram { get; }
 
@@ -71,7 +73,7 @@ namespace Stubs
             switch (index)
             {
                 case RegBramData:
-                    uint value = _bram[_registers[RegBramAddr] / 4 % _bram.Length];
+                    uint value = _bram[_registers[RegBramAddr] % BramSize / 4];
                     _registers[RegBramAddr] += 4;
                     return value;
                 case RegThr:
@@ -90,13 +92,25 @@ namespace Stubs
         {
             switch (index)
             {
+                case RegCtrl:
+                    bool released = (_registers[RegCtrl] & 1) == 0 && (value & 1) == 1;
+                    _registers[RegCtrl] = value;
+                    if (released) StartFirmware();
+                    else if ((value & 1) == 0) _running = false;
+                    return;
                 case RegBramData:
-                    _bram[_registers[RegBramAddr] / 4 % _bram.Length] = value;
+                    uint address = _registers[RegBramAddr] % BramSize;
+                    _bram[address / 4] = value;
                     _registers[RegBramAddr] += 4;
+                    if (_running && address == CommandWord) Execute(value);
                     return;
                 case RegThr:
                     if ((_registers[RegLcr] & 0x80) != 0) _divisorLow = value;
-                    else UartSent.Add((byte)value);
+                    else
+                    {
+                        UartSent.Add((byte)value);
+                        if (ChipAnswers) UartReceive(Chip.Receive((byte)value));
+                    }
                     return;
                 case RegIer:
                     if ((_registers[RegLcr] & 0x80) != 0)
@@ -123,14 +137,17 @@ namespace Stubs
 
         public bool IsDutEmpty(IDut dut)
         {
-            return SocketEmpty;
+            return Chip == null;
         }
+
+        /// <summary>The chip answers only while Vcc and Vio are up.</summary>
+        private bool ChipAnswers => Chip != null && Vcc > 0 && Vio > 0;
 
         public void VccPowerUp(IDut dut, float voltage) { Vcc = voltage; }
         public void VioPowerUp(IDut dut, float voltage) { Vio = voltage; }
         public void VppPowerUp(IDut dut, float voltage) { Vpp = voltage; }
-        public void VccPowerDown(IDut dut) { Vcc = 0; }
-        public void VioPowerDown(IDut dut) { Vio = 0; }
+        public void VccPowerDown(IDut dut) { Vcc = 0; Chip?.PowerLost(); }
+        public void VioPowerDown(IDut dut) { Vio = 0; Chip?.PowerLost(); }
         public void VppPowerDown(IDut dut) { Vpp = 0; }
 
         public void ReadFromDut(int dutId, byte[] data)

@@ -57,7 +57,7 @@ public class FpgaDesignTests
     [Fact]
     public void ContinuityTestChecksTheFilteredPinsAndMarksAFailedDut()
     {
-        var board = new Board(0, new[] { "EX5", "EX18" });
+        var board = new Board { OpenPins = new[] { "EX5", "EX18" } };
         var algo = Init(new BaseAlgo { AlgoVersioning = new AlgoVersioning("MB_3_V02") }, board);
         Assert.False(algo.DoContinuityTest());
         Assert.Null(board.Display);
@@ -66,9 +66,9 @@ public class FpgaDesignTests
         Assert.True(algo.DoContinuityTest());
         Assert.Equal(DutState.Failed, board.Display);
 
-        var unfiltered = Init(new FpgaDesign(), new Board(0, new[] { "EX5" }));
+        var unfiltered = Init(new FpgaDesign(), new Board { OpenPins = new[] { "EX5" } });
         Assert.True(unfiltered.DoContinuityTest());
-        Assert.False(Init(new Filtered("EX5"), new Board(0, new[] { "EX6" })).DoContinuityTest());
+        Assert.False(Init(new Filtered("EX5"), new Board { OpenPins = new[] { "EX6" } }).DoContinuityTest());
     }
 
     [Fact]
@@ -85,7 +85,7 @@ public class FpgaDesignTests
         var board = new Board();
         var design = Init(new FpgaDesign(), board);
         Assert.False(design.DoEmptySocketTest());
-        board.SocketEmpty = true;
+        board.Chip = null;
         Assert.True(design.DoEmptySocketTest());
     }
 
