@@ -176,22 +176,12 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         public ConfigurableAttribute(ConfigurationAccess access)
         {
-            Access = access;
         }
 
         public ConfigurableAttribute(string label, ConfigurationAccess access, string description,
             ConfigurationPresentation presentation = ConfigurationPresentation.EditAsHexString)
         {
-            Label = label;
-            Access = access;
-            Description = description;
-            Presentation = presentation;
         }
-
-        public string Label { get; }
-        public ConfigurationAccess Access { get; }
-        public string Description { get; }
-        public ConfigurationPresentation Presentation { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -199,14 +189,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         public ProcessAttributesAttribute(string label, string description, Type processType)
         {
-            Label = label;
-            Description = description;
-            ProcessType = processType;
         }
-
-        public string Label { get; }
-        public string Description { get; }
-        public Type ProcessType { get; }
     }
 }
 
