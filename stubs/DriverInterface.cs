@@ -14,14 +14,10 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         public DeviceManufacturer(string name, string manufacturerIdentifier, int code)
         {
-            Name = name;
             ManufacturerIdentifier = manufacturerIdentifier;
-            Code = code;
         }
 
-        public string Name { get; }
         public string ManufacturerIdentifier { get; }
-        public int Code { get; }
     }
 
     public interface IHardware
