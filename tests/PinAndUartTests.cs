@@ -39,6 +39,13 @@ public class PinAndUartTests
         Assert.Equal(2u, Field(board.Reg(RouteC), 8, 5));
         Assert.Equal(10u, Field(board.Reg(RouteC), 0, 4));
 
+        api.SetPinFunction("EX4", Pin_Function.I2C_SCL);
+        api.SetPinFunction("EX3", Pin_Function.SWDCLK);
+        Assert.Equal(2u, Field(board.Reg(RouteA), 8, 4));
+        api.SetPinFunction("EX3", Pin_Function.MANUAL);
+        Assert.Equal(0u, Field(board.Reg(RouteA), 8, 4));
+        Assert.Equal(4u, Field(board.Reg(RouteA), 12, 4));
+
         api.SetPinFunction("EX6", Pin_Function.SeqDataOut);
         Assert.Equal(5u, Field(board.Reg(JtagStatus), 16, 5));
         Assert.Equal(0u, Field(board.Reg(RouteA), 20, 4));

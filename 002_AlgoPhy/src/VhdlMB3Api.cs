@@ -667,11 +667,11 @@ namespace AlgoPhy
         {
             uint val = pinFunction;
             if (pinNumber < 8)
-                regA |= val <<= pinNumber * 4;
+                regA = (regA & ~(0xFu << pinNumber * 4)) | (val <<= pinNumber * 4);
             else if (pinNumber < 16)
-                regB |= val <<= (pinNumber - 8) * 4;
+                regB = (regB & ~(0xFu << (pinNumber - 8) * 4)) | (val <<= (pinNumber - 8) * 4);
             else
-                regC |= val <<= (pinNumber - 16) * 4;
+                regC = (regC & ~(0xFu << (pinNumber - 16) * 4)) | (val <<= (pinNumber - 16) * 4);
         }
 
         private uint GetPinRouteOutFunctionBit(Pin_Function pinFunction)

@@ -152,10 +152,10 @@ namespace AlgoPhy
         }
         public void MBWriteDRAM(byte[] buffer, int startIndex, int startAddress, int length = 0)
         {
-            // The whole buffer is used when startAddress plus its length stays strictly below the
-            // size. Otherwise the code falls back to length. If neither fits, the length is 0 and
-            // the call throws.
-            int wrLength = _szMbDram > (startAddress + buffer.Length) ? buffer.Length :
+            // The rest of the buffer from startIndex is used when startAddress plus its length stays
+            // strictly below the size. Otherwise the code falls back to length. If neither fits, the
+            // length is 0 and the call throws.
+            int wrLength = _szMbDram > (startAddress + buffer.Length - startIndex) ? buffer.Length - startIndex :
                             _szMbDram > (startAddress + length) ? length :
                             0;
             if ((_szMbDram < (startAddress + wrLength)) || (wrLength == 0))
