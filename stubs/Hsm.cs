@@ -28,15 +28,15 @@ namespace Stubs
                 var args = JsonDocument.Parse(input).RootElement;
                 byte[] Bytes(string name) => Convert.FromBase64String(args.GetProperty(name).GetString());
                 string Text(string name) => args.GetProperty(name).GetString();
-                return IssueCertificate(Bytes("signingCertByte"), Bytes("privateKeyBytes"), Bytes("updatedPublicKey"), Text("updatedSubjectCn"),
-                    Bytes("updatedSerialNo"), Text("startDate"), Text("endDate"), Text("subjectAltName"));
+                return IssueCertificate(Bytes("templateCertBytes"), Bytes("signingCertByte"), Bytes("privateKeyBytes"), Bytes("updatedPublicKey"),
+                    Text("updatedSubjectCn"), Bytes("updatedSerialNo"), Text("startDate"), Text("endDate"), Text("subjectAltName"));
             }
 
             object[] a = (object[])Serializer.Deserialize(new MemoryStream(input));
             switch (pluginId == "CryptokiCall" ? operation : pluginId)
             {
                 case "update-certificate-call":
-                    return IssueCertificate((byte[])a[1], (byte[])a[2], (byte[])a[3], (string)a[4], (byte[])a[5], (string)a[6], (string)a[7], (string)a[8]);
+                    return IssueCertificate((byte[])a[0], (byte[])a[1], (byte[])a[2], (byte[])a[3], (string)a[4], (byte[])a[5], (string)a[6], (string)a[7], (string)a[8]);
                 case "add-certificate-signature-call":
                     return ReplaceSignature((byte[])a[0], (byte[])a[1]);
                 case "verify-cert-signature-on-host":
@@ -109,13 +109,20 @@ namespace Stubs
             return result;
         }
 
-        private static byte[] IssueCertificate(byte[] signingCert, byte[] privateKey, byte[] publicKey, string subjectCn, byte[] serialNumber,
-            string startDate, string endDate, string subjectAltName)
+        /// <summary>Issues the template certificate anew: its subject with the CN replaced, its extensions but the alternative name.</summary>
+        private static byte[] IssueCertificate(byte[] templateCert, byte[] signingCert, byte[] privateKey, byte[] publicKey, string subjectCn,
+            byte[] serialNumber, string startDate, string endDate, string subjectAltName)
         {
             using var signer = ECDsa.Create();
             signer.ImportPkcs8PrivateKey(privateKey, out _);
-            var request = new CertificateRequest(new X500DistinguishedName("CN=" + subjectCn),
-                PublicKey.CreateFromSubjectPublicKeyInfo(publicKey, out _), HashAlgorithmName.SHA256);
+            using var template = X509CertificateLoader.LoadCertificate(templateCert);
+            var subject = new X500DistinguishedNameBuilder();
+            foreach (var name in template.SubjectName.EnumerateRelativeDistinguishedNames())
+                if (name.GetSingleElementType().Value == "2.5.4.3") subject.AddCommonName(subjectCn);
+                else subject.Add(name.GetSingleElementType(), name.GetSingleElementValue());
+            var request = new CertificateRequest(subject.Build(), PublicKey.CreateFromSubjectPublicKeyInfo(publicKey, out _), HashAlgorithmName.SHA256);
+            foreach (var extension in template.Extensions)
+                if (extension.Oid.Value != "2.5.29.17") request.CertificateExtensions.Add(extension);
             var altNames = new SubjectAlternativeNameBuilder();
             altNames.AddDnsName(subjectAltName);
             request.CertificateExtensions.Add(altNames.Build());

@@ -58,9 +58,7 @@ namespace AlgoBase
         {
             // serialize args into a byte array
             string jsonArg = JsonConvert.SerializeObject(callArgs, Formatting.Indented);
-            // The JSON text is ASCII-encoded, so any non-ASCII character in a string value is sent
-            // as '?' and cannot be recovered by the host.
-            var callData = System.Text.Encoding.ASCII.GetBytes(jsonArg);
+            var callData = System.Text.Encoding.UTF8.GetBytes(jsonArg);
 
             // The JSON form goes under the command "update-certificate", while the XML overload
             // uses "update-certificate-call"; the host tells the two formats apart by this name.
