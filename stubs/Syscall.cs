@@ -1,6 +1,6 @@
-// Stand-in for Mono.Posix's Mono.Unix.Native.Syscall: open, read and mmap of the board's DRAM
-// driver node /dev/daio_mmap_MBRam<dut id>, which this machine lacks. Each stand-in board attaches
-// its DRAM under its node's path; any other path fails as a missing file does (-1).
+// Stand-in for Mono.Posix's Mono.Unix.Native.Syscall: open, read, mmap and close of the board's
+// DRAM driver node /dev/daio_mmap_MBRam<dut id>, which this machine lacks. Each stand-in board
+// attaches its DRAM under its node's path; any other path fails as a missing file does (-1).
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -53,8 +53,19 @@ namespace Mono.Unix.Native
         {
             lock (Nodes)
             {
-                if (fd < 0 || fd >= Descriptors.Count || buf != IntPtr.Zero || count != 0) return -1;
+                if (fd < 0 || fd >= Descriptors.Count || Descriptors[fd] == null || buf != IntPtr.Zero || count != 0) return -1;
                 return Descriptors[fd].Length;
+            }
+        }
+
+        /// <summary>Closing the descriptor leaves a mapping made through it in place.</summary>
+        public static int close(int fd)
+        {
+            lock (Nodes)
+            {
+                if (fd < 0 || fd >= Descriptors.Count || Descriptors[fd] == null) return -1;
+                Descriptors[fd] = null;
+                return 0;
             }
         }
 
@@ -62,7 +73,7 @@ namespace Mono.Unix.Native
         {
             lock (Nodes)
             {
-                if (fd < 0 || fd >= Descriptors.Count || (long)length + offset > Descriptors[fd].Length) return new IntPtr(-1);
+                if (fd < 0 || fd >= Descriptors.Count || Descriptors[fd] == null || (long)length + offset > Descriptors[fd].Length) return new IntPtr(-1);
                 return Marshal.UnsafeAddrOfPinnedArrayElement(Descriptors[fd], (int)offset);
             }
         }

@@ -43,6 +43,10 @@ public class BringUpAndMemoryTests
         Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x80 }, board.Dram.Take(4));
         Assert.Equal(0xB800FFF4u, BitConverter.ToUInt32(board.Dram, 12));
         Assert.All(board.Dram.Skip(16), b => Assert.Equal(0, b));
+        var untested = new Board();
+        untested.Dram[0] = 0x5A;
+        Socket.Api<VhdlMB3_V03Api>("MB_3_V03", untested);
+        Assert.Equal(board.Dram.Take(16), untested.Dram.Take(16));
 
         board.Dram[7] = 1;
         api.MBTestDRAM();

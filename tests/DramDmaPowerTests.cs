@@ -50,6 +50,6 @@ public class DramDmaPowerTests
         Assert.Equal(new byte[] { 3, 4, 5, 16 }, board.Dram.Skip(Board.DramSize - 4));
         Assert.Throws<ArgumentException>(() => api.MBWriteDRAM(data, 0, Board.DramSize - 4, 4));
         api.MBWriteDRAM(data, 4, 0x2000, 8);
-        Assert.Equal(data.Skip(4), board.Dram.Skip(0x2000).Take(12));
+        Assert.Equal(data.Skip(4).Take(8).Concat(new byte[4]), board.Dram.Skip(0x2000).Take(12));
     }
 }

@@ -55,11 +55,11 @@ namespace AlgoPhy
                 TestUART();
                 TestBRAM();
                 MBTestDRAM();
-
-                // This comes after MBTestDRAM because that test always ends by zeroing the whole
-                // DRAM. Writing the loop earlier would erase it.
-                MBWriteDRAM(MB_DRAM_IdleLoop, 0); // default loop code
             }
+
+            // This comes after MBTestDRAM because that test always ends by zeroing the whole
+            // DRAM. Writing the loop earlier would erase it.
+            MBWriteDRAM(MB_DRAM_IdleLoop, 0); // default loop code
         }
 
         // use driverInterface Driver dut property from Viper approach
@@ -131,6 +131,7 @@ namespace AlgoPhy
             // MAP_SHARED lets stores through this pointer reach the device memory rather than a
             // private copy.
             _pMbDram = Syscall.mmap(IntPtr.Zero, (ulong)_szMbDram, MmapProts.PROT_READ | MmapProts.PROT_WRITE, MmapFlags.MAP_SHARED, fd, 0);
+            Syscall.close(fd);
 
             // A failed mmap returns MAP_FAILED (-1), so both that and null are rejected.
             if (_pMbDram == IntPtr.Zero || _pMbDram == new IntPtr(-1))
@@ -152,10 +153,10 @@ namespace AlgoPhy
         }
         public void MBWriteDRAM(byte[] buffer, int startIndex, int startAddress, int length = 0)
         {
-            // The rest of the buffer from startIndex is used when startAddress plus its length stays
-            // strictly below the size. Otherwise the code falls back to length. If neither fits, the
-            // length is 0 and the call throws.
-            int wrLength = _szMbDram > (startAddress + buffer.Length - startIndex) ? buffer.Length - startIndex :
+            // With no length given (0), the rest of the buffer from startIndex is used; otherwise
+            // length is. Either must keep startAddress plus its length strictly below the size, or
+            // the length is 0 and the call throws.
+            int wrLength = length == 0 && _szMbDram > (startAddress + buffer.Length - startIndex) ? buffer.Length - startIndex :
                             _szMbDram > (startAddress + length) ? length :
                             0;
             if ((_szMbDram < (startAddress + wrLength)) || (wrLength == 0))
