@@ -15,6 +15,7 @@ namespace AlgoFoundation
         JtagIdError,
         ProgrammingError,
         VerifyError,
-        ReadError
+        ReadError,
+        EraseError
     }
 }

@@ -70,7 +70,7 @@ namespace AlgoStmSTA80xx
             // erase.
             if (result != 0)
             {
-                throw new ViperException(ErrorCodes.AlgoNoDataFileSelectedToTest,
+                throw new ViperException(ErrorCodes.EraseError,
                     "Erase error.");
             }
         }
