@@ -492,7 +492,7 @@ namespace AlgoPhy
                 //enable M-Tuneable Baudrate, non-standard but allow fine-tuning
                 _RegUartMCR.Write( 0x40);
                 uint x2 = (uint)(rawDiv * 2.0f);
-                uint div1 = (uint)(x2 / 2);
+                uint div1 = x2 / 2;
                 uint div2 = div1 + x2 % 2;
                 div = (uint)((LOBYTE(div1) | LOBYTE(div2) << 8)); //Even 2-254 Odd 3-255
                 Logger.Info($"UARTInit: baudrate_divisor={(div1 + div2) / 2 + 1}.{(((div1 + div2) % 2) == 0 ? 0 : 5)}   (0x{div1:X4}_0x{div2:X4})");
@@ -534,15 +534,15 @@ namespace AlgoPhy
             // the low and high divisor bytes, so the latch must be closed again before the data
             // format is written.
             _RegUartLCR.Write( 0x80);
-            _RegUartTHR.Write((uint)LOBYTE(div));
-            _RegUartIER.Write((uint)HIBYTE(div));
+            _RegUartTHR.Write(LOBYTE(div));
+            _RegUartIER.Write(HIBYTE(div));
             _RegUartLCR.Write( 0);
             _RegUartLCR.Write( 0x80);
             _RegUartFCR.Write( 0x20);
             _RegUartLCR.Write( 0);
             // Only the lower 7 bits of dataFormat are used, so the divisor-latch bit cannot be set
             // by accident.
-            _RegUartLCR.Write((uint)LOBYTE(dataFormat & 0x7f));
+            _RegUartLCR.Write(LOBYTE(dataFormat & 0x7f));
             _RegUartFCR.Write (0x07);
 
             SetPinFunction(TxdPin, Pin_Function.UartTxd);

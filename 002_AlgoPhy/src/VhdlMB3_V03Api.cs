@@ -127,7 +127,7 @@ namespace AlgoPhy
 
             // A zero-length read with a null buffer makes the driver return the DRAM size in
             // bytes. That size bounds every later access.
-            _szMbDram = (int)Syscall.read(fd, IntPtr.Zero, (ulong)0);    //get dram size to map by passing in NULL to the driver
+            _szMbDram = (int)Syscall.read(fd, IntPtr.Zero, 0);    //get dram size to map by passing in NULL to the driver
             // MAP_SHARED lets stores through this pointer reach the device memory rather than a
             // private copy.
             _pMbDram = Syscall.mmap(IntPtr.Zero, (ulong)_szMbDram, MmapProts.PROT_READ | MmapProts.PROT_WRITE, MmapFlags.MAP_SHARED, fd, 0);
@@ -266,7 +266,7 @@ namespace AlgoPhy
                 _MBCCtrlReg0.Write(regValue);
                 // A 1 ms pause lets the core settle before the register is read back.
                 Thread.Sleep(1);
-                UInt32 rwr = _MBCCtrlReg0.Read();
+                _MBCCtrlReg0.Read();
             }
         }
 

@@ -190,11 +190,11 @@ namespace AlgoBase
                 if (AlgoVersioning.FpgaId == "MB_2_V01")
                 {
                     // MB_2_V01 and MB_3_V01 both use the I2C interface.
-                    FpgaApi = new VhdlI2CApi(dutHardware, control, dut as IDut, dutData);
+                    FpgaApi = new VhdlI2CApi(dutHardware, control, dut, dutData);
                 }
                 else if (AlgoVersioning.FpgaId == "MB_3_V01")
                 {
-                    FpgaApi = new VhdlI2CApi(dutHardware, control, dut as IDut, dutData);
+                    FpgaApi = new VhdlI2CApi(dutHardware, control, dut, dutData);
                 }
                 else if (AlgoVersioning.FpgaId == "MB_3_V02")
                 {

@@ -33,11 +33,11 @@ namespace AlgoBase
             api.MBControl(MBControlE.Reset, true);
             // The first four bytes, read little-endian, choose the load path.
             uint Start_Addr = BitConverter.ToUInt32(byteCode, 0);
-            if (Start_Addr == (uint)0xB0000000)
+            if (Start_Addr == 0xB0000000)
             {
                 api.MBWriteMemory(byteCode, 0, true);
             }
-            else if (Start_Addr == (uint)0xB0003E00)
+            else if (Start_Addr == 0xB0003E00)
             {
                 // This start address needs the V03 interface, because only that one has the DRAM
                 // write.
