@@ -737,8 +737,8 @@ namespace AlgoPhy
             {
                 tempVal = _MB_JTAG_StatusReg.Read();
                 // The TDO pin number lives in bits 16..20 of the JTAG status register.
-                tempVal &= ~(0x1F0000u); //erase current pinNum
-                tempVal |= (uint)(num << 16);
+                tempVal &= ~JT_StatusBits.TDO_pin_sel_bitmask; //erase current pinNum
+                tempVal |= (uint)(num << JT_StatusBits.TDO_pin_sel_offset);
                 _MB_JTAG_StatusReg.Write(tempVal);
 
             }

@@ -257,11 +257,11 @@ namespace AlgoPhy
             {
                 // Bit 0 is always cleared first. With enable true it stays clear. With enable
                 // false, bit 7 is cleared as well and bit 0 is set.
-                regValue &= ~1u;
+                regValue &= ~MBCtrlBits.MB_nReset;
                 if (!enable)
                 {
                     regValue &= ~0x80u;
-                    regValue |= 1u;
+                    regValue |= MBCtrlBits.MB_nReset;
                 }
                 _MBCCtrlReg0.Write(regValue);
                 // A 1 ms pause lets the core settle before the register is read back.

@@ -72,7 +72,7 @@ namespace AlgoStmSTA80xx
             if (TestByte[0] != _ACK) throw new ViperException(ErrorCodes.JtagIdError, "set baud rate 921600 can't get ACK.");
             // The host switches to 921600 only after the ACK, because the chip sends that ACK at
             // the old rate. All later traffic runs at 921600.
-            _api.UART_Setup(921600, 3, "EX1", "EX6");
+            _api.UART_Setup(921600, (uint)UART_DATA_FORMAT.UART_8N1, "EX1", "EX6");
 
             byte[] cmd_38 = new byte[1] { 0x38 };
             _api.UART_Write(cmd_38, 1);
